@@ -94,6 +94,8 @@ namespace GalviNex
             {
                 string file = dir + "\\configuration\\.settings\\org.eclipse.ui.ide.prefs";
                 FileInfo finfo = new FileInfo(file);
+                if (!finfo.Exists)
+                    continue;
                 FileStream fs = finfo.Open(System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 StreamReader sr = new StreamReader(fs);
                 string lines;

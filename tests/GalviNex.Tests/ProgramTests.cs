@@ -139,6 +139,7 @@ namespace GalviNex.Tests
             File.WriteAllText(Directory.CreateDirectory(cascaded + "/withWorkspaces").FullName + prefs,
                 "MAX_RECENT_WORKSPACES=5\nRECENT_WORKSPACES=" + one + "/\\n" + two + "/\n");
             File.WriteAllText(Directory.CreateDirectory(cascaded + "/withoutWorkspaces").FullName + prefs, "SHOW_WORKSPACE_SELECTION_DIALOG=true\n");
+            Directory.CreateDirectory(cascaded + "/withoutPrefs");
 
             string output = Run(Sdk);
             foreach (string workspace in new[] { one, two })
