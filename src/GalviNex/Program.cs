@@ -115,9 +115,9 @@ namespace GalviNex
 
             for (int i = 0; i < workspace.Count; i++)
             {
-                string lunchPath = workspace[i] + "\\.metadata\\.plugins\\org.eclipse.debug.core\\.launches\\";
-                Console.WriteLine("make FlashBuildes workspace configuration, workspace path:" + lunchPath);
-                FileInfo finfo = new FileInfo(lunchPath);
+                string launchPath = workspace[i] + "\\.metadata\\.plugins\\org.eclipse.debug.core\\.launches\\";
+                Console.WriteLine("make FlashBuildes workspace configuration, workspace path:" + launchPath);
+                FileInfo finfo = new FileInfo(launchPath);
                 if (!finfo.Directory.Exists)
                 {
                     try
