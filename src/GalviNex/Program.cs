@@ -150,17 +150,17 @@ namespace GalviNex
                 FileStream src = srcFile.Open(System.IO.FileMode.Open, FileAccess.ReadWrite);
                 BinaryFormatter b = new BinaryFormatter();
                 Settings data = (Settings)b.Deserialize(src);
-                bool exits = false;
+                bool exists = false;
                 foreach (Macro m in data.UserMacros)
                 {
                     if (m.Label == NAME)
                     {
                         Console.WriteLine("FlashDevelop already config successed, so it don`t need to modify");
-                        exits = true;
+                        exists = true;
                         break;
                     }
                 }
-                if (!exits)
+                if (!exists)
                 {
                     Macro myMacro = new Macro(NAME, new string[] { "SaveAllModified", String.Format("RunProcessCaptured|{0};\"$(ProjectPath)\"", exePath) }, "", Keys.Alt | Keys.F5, false, false);
                     data.UserMacros.Add(myMacro);
