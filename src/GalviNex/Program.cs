@@ -165,13 +165,13 @@ namespace GalviNex
                     Macro myMacro = new Macro(NAME, new string[] { "SaveAllModified", String.Format("RunProcessCaptured|{0};\"$(ProjectPath)\"", exePath) }, "", Keys.Alt | Keys.F5, false, false);
                     data.UserMacros.Add(myMacro);
                     FileInfo dest = new FileInfo(string.Format(path, "Settings.fd_"));
-                    FileStream destate = dest.Open(System.IO.FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                    FileStream destStream = dest.Open(System.IO.FileMode.OpenOrCreate, FileAccess.ReadWrite);
                     Console.WriteLine("make FlashDevelop new configuration");
-                    b.Serialize(destate, data);
+                    b.Serialize(destStream, data);
                     src.Flush();
                     src.Close();
-                    destate.Flush();
-                    destate.Close();
+                    destStream.Flush();
+                    destStream.Close();
                     Console.WriteLine("backup FlashDevelop original configuration");
                     
                     dest.Replace(string.Format(path, "Settings.fdb"), string.Format(path, "Settings.bak"));
