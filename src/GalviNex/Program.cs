@@ -98,18 +98,18 @@ namespace GalviNex
                     continue;
                 FileStream fs = finfo.Open(System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 StreamReader sr = new StreamReader(fs);
-                string lines;
+                string line;
                 while(true)
                 {
-                    lines = sr.ReadLine();
-                    if(lines == null || lines.IndexOf("RECENT_WORKSPACES=") == 0)
+                    line = sr.ReadLine();
+                    if(line == null || line.IndexOf("RECENT_WORKSPACES=") == 0)
                         break;
                 }
                 fs.Close();
                 sr.Close();
-                if (lines == null)
+                if (line == null)
                     continue;
-                workspace.AddRange(Regex.Unescape(lines.Replace("RECENT_WORKSPACES=", "")).Split(new string[] { "\n" }, StringSplitOptions.None));
+                workspace.AddRange(Regex.Unescape(line.Replace("RECENT_WORKSPACES=", "")).Split(new string[] { "\n" }, StringSplitOptions.None));
                 Console.WriteLine("get FlashBuilder workspace success, count:" + workspace.Count);
             }
 
